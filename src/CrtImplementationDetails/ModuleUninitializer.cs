@@ -1,0 +1,98 @@
+using System;
+using System.Collections;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Security;
+using System.Security.Permissions;
+using System.Threading;
+
+namespace CrtImplementationDetails
+{
+	internal class ModuleUninitializer : Stack
+	{
+		private static object @lock;
+
+		internal static ModuleUninitializer _ModuleUninitializer;
+
+		/// <summary>
+		/// Handlers are prepared before being pushed so they can run during unload. The lock is
+		/// released only if it was actually taken.
+		/// </summary>
+		[SecuritySafeCritical]
+		internal void AddHandler(EventHandler handler)
+		{
+			bool flag = false;
+			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+				System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate(handler);
+				this.Push(handler);
+			}
+			finally
+			{
+				if (flag)
+				{
+					Monitor.Exit(ModuleUninitializer.@lock);
+				}
+			}
+		}
+
+		[SecurityCritical]
+		static ModuleUninitializer()
+		{
+			ModuleUninitializer.@lock = new object();
+			ModuleUninitializer._ModuleUninitializer = new ModuleUninitializer();
+		}
+
+		[SecuritySafeCritical]
+		private ModuleUninitializer()
+		{
+			// The same handler covers both domain unload and process exit, so registered cleanup
+			// runs in either case.
+			EventHandler value = SingletonDomainUnload;
+			AppDomain.CurrentDomain.DomainUnload += value;
+			AppDomain.CurrentDomain.ProcessExit += value;
+		}
+
+		[PrePrepareMethod]
+		[SecurityCritical]
+		private void SingletonDomainUnload(object source, EventArgs arguments)
+		{
+			bool flag = false;
+			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+				System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				// Stack enumeration starts at the top, so handlers run in the reverse of the order
+				// they were added.
+				IEnumerator enumerator = this.GetEnumerator();
+				try
+				{
+					while (enumerator.MoveNext())
+					{
+						EventHandler eventHandler = (EventHandler)enumerator.Current;
+						eventHandler(source, arguments);
+					}
+				}
+				finally
+				{
+					IEnumerator enumerator2 = enumerator;
+					if (enumerator2 is IDisposable)
+					{
+						((IDisposable)enumerator2).Dispose();
+					}
+				}
+			}
+			finally
+			{
+				if (flag)
+				{
+					Monitor.Exit(ModuleUninitializer.@lock);
+				}
+			}
+		}
+	}
+}

@@ -179,8 +179,7 @@ namespace MidaLia
 		public byte[] RD_PACKET => this.rd_buffer;
 
 		/// <summary>
-		/// Returns true whenever no read thread has been created. Otherwise it reports whether the
-		/// read thread, or the write thread if one exists, is alive.
+		/// Reports whether the read thread or the write thread is alive.
 		/// </summary>
 		public bool IsBusy
 		{
@@ -193,13 +192,12 @@ namespace MidaLia
 					{
 						return true;
 					}
-					if (this.WriteRequestThread != null)
-					{
-						return this.WriteRequestThread.IsAlive;
-					}
-					return true;
 				}
-				return true;
+				if (this.WriteRequestThread != null)
+				{
+					return this.WriteRequestThread.IsAlive;
+				}
+				return false;
 			}
 		}
 
@@ -446,6 +444,11 @@ namespace MidaLia
 					{
 						this.read_request_available = false;
 						this.FireMessageReceived();
+					}
+					if (this.RaiseNewNotification)
+					{
+						this.RaiseNewNotification = false;
+						this.FireNewNotification(this.notification_source, this.notification_value);
 					}
 				}
 				if (this.AttachedState == 0 && this.is_device_attached == flag)
@@ -849,6 +852,12 @@ namespace MidaLia
 			this.SysManager.WorkerReportsProgress = true;
 			this.SysManager.WorkerSupportsCancellation = true;
 			this.SysManager.DoWork += this.SysManager_DoWork;
+			this.components = new Container();
+			this.UpdateTimer = new System.Windows.Forms.Timer(this.components);
+			this.UpdateTimer.Interval = 100;
+			this.UpdateTimer.Tick += this.UpdateTimer_Tick;
+			this.wr_buffer = new byte[64];
+			this.rd_buffer = new byte[64];
 		}
 
 		[HandleProcessCorruptedStateExceptions]

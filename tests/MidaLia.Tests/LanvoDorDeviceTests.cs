@@ -131,6 +131,7 @@ namespace MidaLia.Tests
 			{
 				":040200001122334450",
 				":0202FE00AABB99",
+				":01023C00556C",
 				":020000040001F9",
 				":010210007776",
 				":00000001FF",
@@ -144,17 +145,20 @@ namespace MidaLia.Tests
 			}
 			new byte[] { 0x11, 0x22, 0x33, 0x44 }.CopyTo(expected, 0);
 			new byte[] { 0xAA, 0xBB }.CopyTo(expected, 0xFE);
+			expected[0x3C] = 0x55;
 			Assert.Equal(expected, image);
 
 			Assert.Equal(0, this.device.DrcProgram(true));
 			this.Pump(() => progress.Contains(100));
 			Assert.Equal(100, progress[progress.Count - 1]);
+			Assert.All(progress, value => Assert.InRange(value, 1, 100));
 			Assert.Equal(progress.OrderBy(value => value), progress);
 			byte[] received = null;
 			this.device.OnMessageReceived += (sender, e) => received = (byte[])e.Data.Clone();
 			Assert.True(this.device.UpdateDRC());
 			this.Pump(() => received != null);
-			Assert.Equal(new byte[] { 0x34, 0x11, 0x22, 0x33, 0x44, 0xFF }, new ArraySegment<byte>(received, 0, 6));
+			Assert.Equal(0x34, received[0]);
+			Assert.Equal(expected.Take(63), received.Skip(1));
 		}
 	}
 }

@@ -104,6 +104,7 @@ namespace MidaLia.Tests
 			this.device.OnMessageReceived += (sender, e) => received = (byte[])e.Data.Clone();
 			this.Start();
 			Assert.True(this.device.UpdateDRC());
+			Assert.False(this.device.IsBusy);
 			this.Pump(() => received != null);
 			Assert.Equal(0x34, received[0]);
 			Assert.Equal(this.device.RD_PACKET, received);

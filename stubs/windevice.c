@@ -1,7 +1,8 @@
 /* Stand-in for Windows' device API and for the USB HID device itself, built only off Windows.
  * It implements the kernel32 and setupapi functions that Module1 imports, for one emulated
  * device (vid_04d8&pid_003f) listed after another vendor's keyboard. The device is present while
- * MIDALIA_DEVICE is unset or names an existing file; that file's text is its run mode (empty: 1). */
+ * MIDALIA_DEVICE is unset or names an existing file; that file's text is its run mode (empty: 1),
+ * and a negative one stands for a device that another program holds open. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -69,6 +70,8 @@ void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *s
 		return fail(5), INVALID_HANDLE; /* access denied, as Windows answers for a keyboard */
 	if (strcmp(path, paths[1]) != 0 || !present())
 		return fail(2), INVALID_HANDLE;
+	if (run_mode() < 0)
+		return fail(32), INVALID_HANDLE; /* sharing violation */
 	last_error = 0;
 	return DEVICE_HANDLE;
 }

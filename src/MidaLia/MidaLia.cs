@@ -283,6 +283,8 @@ namespace MidaLia
 			this.SysManager.CancelAsync();
 			Module1.free(this.drcMemoryRegion);
 			Module1.free(this.pDrcData);
+			this.drcMemoryRegion = null;
+			this.pDrcData = null;
 			return true;
 		}
 
@@ -583,6 +585,7 @@ namespace MidaLia
 		{
 			this.RunMode = 0;
 			Module1.free(this.DetailedInterfaceDataStructure);
+			this.DetailedInterfaceDataStructure = null;
 		}
 
 		private void DeviceAttached()

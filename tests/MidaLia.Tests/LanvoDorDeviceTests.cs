@@ -75,6 +75,10 @@ namespace MidaLia.Tests
 			this.Pump(() => this.statuses.Count == 2);
 			Assert.Equal(new[] { 1, 0 }, this.statuses);
 			Assert.False(this.device.IsDeviceAttached);
+			Assert.True(this.device.Final());
+			File.WriteAllText(this.deviceFile, "");
+			this.device.DeviceChange();
+			Assert.Equal(0, this.device.DeviceLastError);
 		}
 
 		[Fact]
@@ -85,6 +89,10 @@ namespace MidaLia.Tests
 			Assert.False(this.device.IsDeviceAttached);
 			Assert.Equal(6, this.device.DeviceLastError);
 			Assert.Equal(0, this.device.DeviceLastError);
+			File.WriteAllText(this.deviceFile, "-1");
+			this.device.DeviceChange();
+			this.device.DeviceChange();
+			Assert.Equal(6, this.device.DeviceLastError);
 		}
 
 		[Fact]

@@ -1,5 +1,5 @@
 /* Stand-in for Windows' device API and for the USB HID device itself, built only off Windows.
- * It implements the kernel32 and setupapi functions that Module1 imports, for one emulated
+ * It implements the kernel32 and setupapi functions that NativeMethods imports, for one emulated
  * device (vid_04d8&pid_003f) listed after another vendor's keyboard. The device is present while
  * MIDALIA_DEVICE is unset or names an existing file; that file's text is its run mode (empty: 1),
  * and a negative one stands for a device that another program holds open. */

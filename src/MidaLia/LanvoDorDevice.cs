@@ -29,25 +29,25 @@ namespace MidaLia
 			Guid hidGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
 			_SP_DEVICE_INTERFACE_DATA interfaceData = default(_SP_DEVICE_INTERFACE_DATA);
 			interfaceData.cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DATA);
-			Module1.free(this.DetailedInterfaceDataStructure);
+			NativeMethods.free(this.DetailedInterfaceDataStructure);
 			this.DetailedInterfaceDataStructure = null;
 			// DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
-			void* deviceInfoSet = Module1.SetupDiGetClassDevsW(&hidGuid, null, null, 18u);
-			for (uint index = 0; Module1.SetupDiEnumDeviceInterfaces(deviceInfoSet, null, &hidGuid, index, &interfaceData) != 0; index++)
+			void* deviceInfoSet = NativeMethods.SetupDiGetClassDevsW(&hidGuid, null, null, 18u);
+			for (uint index = 0; NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, null, &hidGuid, index, &interfaceData) != 0; index++)
 			{
 				uint requiredSize = 0;
-				Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, null, 0u, &requiredSize, null);
-				_SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)Module1.malloc((UIntPtr)requiredSize);
+				NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, null, 0u, &requiredSize, null);
+				_SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)NativeMethods.malloc((UIntPtr)requiredSize);
 				// Windows expects the size of the fixed part: 8 in a 64-bit process, 6 in a 32-bit one.
 				detail->cbSize = (IntPtr.Size == 8) ? 8u : 6u;
-				if (Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, null, null) != 0 && new string(&detail->DevicePath).ToLowerInvariant().Contains("vid_04d8&pid_003f"))
+				if (NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, null, null) != 0 && new string(&detail->DevicePath).ToLowerInvariant().Contains("vid_04d8&pid_003f"))
 				{
 					this.DetailedInterfaceDataStructure = detail;
 					break;
 				}
-				Module1.free(detail);
+				NativeMethods.free(detail);
 			}
-			Module1.SetupDiDestroyDeviceInfoList(deviceInfoSet);
+			NativeMethods.SetupDiDestroyDeviceInfoList(deviceInfoSet);
 			return (this.DetailedInterfaceDataStructure != null) ? 1 : 0;
 		}
 
@@ -69,12 +69,12 @@ namespace MidaLia
 			this.device_revision = packet[3];
 			this.fw_version = packet[4] + "." + packet[5];
 			this.device_id = new string(&this.DetailedInterfaceDataStructure->DevicePath);
-			Module1.free(this.drcMemoryRegion);
-			Module1.free(this.pDrcData);
-			this.drcMemoryRegion = (_MEMORY_REGION*)Module1.malloc((UIntPtr)9);
+			NativeMethods.free(this.drcMemoryRegion);
+			NativeMethods.free(this.pDrcData);
+			this.drcMemoryRegion = (_MEMORY_REGION*)NativeMethods.malloc((UIntPtr)9);
 			Marshal.Copy(packet, 6, (IntPtr)this.drcMemoryRegion, 9);
 			uint length = (this.drcMemoryRegion->size + 1) * this.drcBytesPerAddress;
-			this.pDrcData = (byte*)Module1.malloc((UIntPtr)length);
+			this.pDrcData = (byte*)NativeMethods.malloc((UIntPtr)length);
 			for (uint num = 0; num < length; num++)
 			{
 				this.pDrcData[num] = byte.MaxValue;
@@ -92,20 +92,20 @@ namespace MidaLia
 			uint transferred = 0;
 			byte result = 1;
 			// GENERIC_READ | GENERIC_WRITE, shared read/write, OPEN_EXISTING
-			void* handle = Module1.CreateFileW(&this.DetailedInterfaceDataStructure->DevicePath, 3221225472u, 3u, null, 3u, 0u, null);
+			void* handle = NativeMethods.CreateFileW(&this.DetailedInterfaceDataStructure->DevicePath, 3221225472u, 3u, null, 3u, 0u, null);
 			if (handle == (void*)(-1))
 			{
 				return 2;
 			}
 			report[0] = 0;
 			Marshal.Copy(packet, 0, (IntPtr)(report + 1), this.PACKET_SIZE);
-			if (Module1.WriteFile(handle, report, (uint)this.PACKET_SIZE + 1, &transferred, null) == 0)
+			if (NativeMethods.WriteFile(handle, report, (uint)this.PACKET_SIZE + 1, &transferred, null) == 0)
 			{
 				result = 2;
 			}
 			else if (reply != null)
 			{
-				if (Module1.ReadFile(handle, report, (uint)this.PACKET_SIZE + 1, &transferred, null) == 0)
+				if (NativeMethods.ReadFile(handle, report, (uint)this.PACKET_SIZE + 1, &transferred, null) == 0)
 				{
 					result = 3;
 				}
@@ -114,7 +114,7 @@ namespace MidaLia
 					Marshal.Copy((IntPtr)(report + 1), reply, 0, this.PACKET_SIZE);
 				}
 			}
-			Module1.CloseHandle(handle);
+			NativeMethods.CloseHandle(handle);
 			return result;
 		}
 

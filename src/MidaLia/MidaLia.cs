@@ -281,8 +281,8 @@ namespace MidaLia
 		public unsafe bool Final()
 		{
 			this.SysManager.CancelAsync();
-			Module1.free(this.drcMemoryRegion);
-			Module1.free(this.pDrcData);
+			NativeMethods.free(this.drcMemoryRegion);
+			NativeMethods.free(this.pDrcData);
 			this.drcMemoryRegion = null;
 			this.pDrcData = null;
 			return true;
@@ -313,13 +313,13 @@ namespace MidaLia
 						// DevicePath. The device is opened for write and then for read with shared
 						// read/write, opening only an existing device, to prove both directions
 						// are accessible.
-						ptr = Module1.CreateFileW((char*)((byte*)this.DetailedInterfaceDataStructure + 4), 1073741824u, 3u, null, 3u, 0u, null);
-						if (Module1.GetLastError() == 0)
+						ptr = NativeMethods.CreateFileW((char*)((byte*)this.DetailedInterfaceDataStructure + 4), 1073741824u, 3u, null, 3u, 0u, null);
+						if (NativeMethods.GetLastError() == 0)
 						{
-							ptr2 = Module1.CreateFileW((char*)((byte*)this.DetailedInterfaceDataStructure + 4), 2147483648u, 3u, null, 3u, 0u, null);
-							if (Module1.GetLastError() != 0)
+							ptr2 = NativeMethods.CreateFileW((char*)((byte*)this.DetailedInterfaceDataStructure + 4), 2147483648u, 3u, null, 3u, 0u, null);
+							if (NativeMethods.GetLastError() != 0)
 							{
-								Module1.CloseHandle(ptr);
+								NativeMethods.CloseHandle(ptr);
 								this.AttachedState = 0;
 								this.AttachedButBroken = 1;
 								this.DeviceRemoved();
@@ -332,8 +332,8 @@ namespace MidaLia
 								// Both handles only test access and are closed right away. The
 								// device counts as attached only if GetTargetInfo succeeds and
 								// RunMode is 1.
-								Module1.CloseHandle(ptr);
-								Module1.CloseHandle(ptr2);
+								NativeMethods.CloseHandle(ptr);
+								NativeMethods.CloseHandle(ptr2);
 								if (this.GetTargetInfo())
 								{
 									if (this.RunMode == 1)
@@ -568,7 +568,7 @@ namespace MidaLia
 					{
 						this.ApplicationProcess();
 					}
-					Module1.Sleep(200u);
+					NativeMethods.Sleep(200u);
 					if (backgroundWorker.CancellationPending)
 					{
 						break;
@@ -584,7 +584,7 @@ namespace MidaLia
 		private unsafe void DeviceRemoved()
 		{
 			this.RunMode = 0;
-			Module1.free(this.DetailedInterfaceDataStructure);
+			NativeMethods.free(this.DetailedInterfaceDataStructure);
 			this.DetailedInterfaceDataStructure = null;
 		}
 

@@ -5,7 +5,7 @@ namespace MidaLia
 	/// <summary>
 	/// The module's native functions: the C runtime, kernel32 and SetupAPI.
 	/// </summary>
-	internal static unsafe class Module1
+	internal static unsafe class NativeMethods
 	{
 		[DllImport("msvcrt.dll")]
 		public static extern void* malloc(UIntPtr size);

@@ -105,14 +105,14 @@ namespace MidaLia
 			}
 		}
 
-		protected void raise_OnDeviceStatusChanged(object value0, DeviceStatusEventArgs value1)
+		protected void raise_OnDeviceStatusChanged(object sender, DeviceStatusEventArgs e)
 		{
 			// The delegate is copied first so that a concurrent remove cannot null it between the
 			// check and the call.
 			DeviceStatusEventHandler deviceStatusEventHandler = this.deviceStatusChanged;
 			if (deviceStatusEventHandler != null)
 			{
-				deviceStatusEventHandler(value0, value1);
+				deviceStatusEventHandler(sender, e);
 			}
 		}
 
@@ -130,12 +130,12 @@ namespace MidaLia
 			}
 		}
 
-		protected void raise_OnNewNotification(object value0, NewNotificationEventArgs value1)
+		protected void raise_OnNewNotification(object sender, NewNotificationEventArgs e)
 		{
 			NewNotificationEventHandler newNotificationEventHandler = this.newNotification;
 			if (newNotificationEventHandler != null)
 			{
-				newNotificationEventHandler(value0, value1);
+				newNotificationEventHandler(sender, e);
 			}
 		}
 
@@ -153,12 +153,12 @@ namespace MidaLia
 			}
 		}
 
-		protected void raise_OnMessageReceived(object value0, MessageReceivedEventArgs value1)
+		protected void raise_OnMessageReceived(object sender, MessageReceivedEventArgs e)
 		{
 			MessageReceivedEventHandler messageReceivedEventHandler = this.messageReceived;
 			if (messageReceivedEventHandler != null)
 			{
-				messageReceivedEventHandler(value0, value1);
+				messageReceivedEventHandler(sender, e);
 			}
 		}
 
@@ -223,9 +223,9 @@ namespace MidaLia
 		{
 			get
 			{
-				int dEVICE_ERRORS = this.DevLastErr;
+				int error = this.DevLastErr;
 				this.DevLastErr = 0;
-				return dEVICE_ERRORS;
+				return error;
 			}
 		}
 
@@ -239,19 +239,19 @@ namespace MidaLia
 			// bytes.
 			this.drcBytesPerAddress = 2;
 			this.drcBytesPerPacket = 52;
-			bool flag = false;
+			bool initialized = false;
 			try
 			{
-				container.Add((IComponent)this);
+				container.Add(this);
 				this.InitializeComponent();
 				this.container_control = IntPtr.Zero;
-				flag = true;
+				initialized = true;
 			}
 			finally
 			{
 				// If initialization throws, the partly built component is disposed instead of left
 				// registered.
-				if (!flag)
+				if (!initialized)
 				{
 					base.Dispose(true);
 				}
@@ -262,15 +262,15 @@ namespace MidaLia
 		{
 			this.drcBytesPerAddress = 2;
 			this.drcBytesPerPacket = 52;
-			bool flag = false;
+			bool initialized = false;
 			try
 			{
 				this.InitializeComponent();
-				flag = true;
+				initialized = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!initialized)
 				{
 					base.Dispose(true);
 				}
@@ -302,24 +302,23 @@ namespace MidaLia
 		{
 			try
 			{
-				void* ptr = (void*)(-1);
-				void* ptr2 = (void*)(-1);
+				void* writeHandle = (void*)(-1);
+				void* readHandle = (void*)(-1);
 				this.DevLastErr = 0;
 				if (this.CheckIfPresentAndGetUSBDevicePath() != 0)
 				{
 					if (this.AttachedState == 0 || this.AttachedButBroken == 1)
 					{
-						// Offset 4 skips the DWORD cbSize, so this points at the wide-character
-						// DevicePath. The device is opened for write and then for read with shared
+						// The device is opened for write and then for read with shared
 						// read/write, opening only an existing device, to prove both directions
 						// are accessible.
-						ptr = NativeMethods.CreateFileW((char*)((byte*)this.DetailedInterfaceDataStructure + 4), 1073741824u, 3u, null, 3u, 0u, null);
+						writeHandle = NativeMethods.CreateFileW(&this.DetailedInterfaceDataStructure->DevicePath, 1073741824u, 3u, null, 3u, 0u, null);
 						if (NativeMethods.GetLastError() == 0)
 						{
-							ptr2 = NativeMethods.CreateFileW((char*)((byte*)this.DetailedInterfaceDataStructure + 4), 2147483648u, 3u, null, 3u, 0u, null);
+							readHandle = NativeMethods.CreateFileW(&this.DetailedInterfaceDataStructure->DevicePath, 2147483648u, 3u, null, 3u, 0u, null);
 							if (NativeMethods.GetLastError() != 0)
 							{
-								NativeMethods.CloseHandle(ptr);
+								NativeMethods.CloseHandle(writeHandle);
 								this.AttachedState = 0;
 								this.AttachedButBroken = 1;
 								this.DeviceRemoved();
@@ -332,8 +331,8 @@ namespace MidaLia
 								// Both handles only test access and are closed right away. The
 								// device counts as attached only if GetTargetInfo succeeds and
 								// RunMode is 1.
-								NativeMethods.CloseHandle(ptr);
-								NativeMethods.CloseHandle(ptr2);
+								NativeMethods.CloseHandle(writeHandle);
+								NativeMethods.CloseHandle(readHandle);
 								if (this.GetTargetInfo())
 								{
 									if (this.RunMode == 1)
@@ -383,20 +382,17 @@ namespace MidaLia
 
 		private void FireDeviceStatusChanged(int status)
 		{
-			DeviceStatusEventArgs value = new DeviceStatusEventArgs(status);
-			this.raise_OnDeviceStatusChanged(this, value);
+			this.raise_OnDeviceStatusChanged(this, new DeviceStatusEventArgs(status));
 		}
 
 		private void FireMessageReceived()
 		{
-			MessageReceivedEventArgs value = new MessageReceivedEventArgs(this.rd_buffer);
-			this.raise_OnMessageReceived(this, value);
+			this.raise_OnMessageReceived(this, new MessageReceivedEventArgs(this.rd_buffer));
 		}
 
 		private void FireNewNotification(int source, int value)
 		{
-			NewNotificationEventArgs value2 = new NewNotificationEventArgs(source, value);
-			this.raise_OnNewNotification(this, value2);
+			this.raise_OnNewNotification(this, new NewNotificationEventArgs(source, value));
 		}
 
 		/// <summary>
@@ -405,7 +401,6 @@ namespace MidaLia
 		/// </summary>
 		private void UpdateTimer_Tick(object sender, EventArgs e)
 		{
-			bool flag = true;
 			try
 			{
 				// The timer stays stopped while the tick runs, so a slow event handler cannot
@@ -426,18 +421,18 @@ namespace MidaLia
 					}
 					else
 					{
-						int num = this.RunMode;
-						if (num != this.running_mode)
+						int runMode = this.RunMode;
+						if (runMode != this.running_mode)
 						{
-							this.running_mode = num;
-							int notification_source = -1;
-							if (num == 1)
+							this.running_mode = runMode;
+							int status = -1;
+							if (runMode == 1)
 							{
 								// Status -1 means RunMode left 1, and +1 means it returned to 1.
 								// Status 0 is raised only on detach.
-								notification_source = -notification_source;
+								status = -status;
 							}
-							this.FireDeviceStatusChanged(notification_source);
+							this.FireDeviceStatusChanged(status);
 						}
 					}
 					// The worker only sets this flag when a read completes. OnMessageReceived is
@@ -453,7 +448,7 @@ namespace MidaLia
 						this.FireNewNotification(this.notification_source, this.notification_value);
 					}
 				}
-				if (this.AttachedState == 0 && this.is_device_attached == flag)
+				if (this.AttachedState == 0 && this.is_device_attached)
 				{
 					this.is_device_attached = false;
 					this.FireDeviceStatusChanged(0);
@@ -506,21 +501,21 @@ namespace MidaLia
 				case 1:
 					// Read result 1 is success, and only success sets read_request_available for
 					// the next timer tick.
-					switch (this.ReadRequestThreadResults - 1)
+					switch (this.ReadRequestThreadResults)
 					{
-					case 0:
+					case 1:
 						this.applicationState = 255;
 						this.ReadRequestThreadResults = 255;
 						this.ReadRequestThread = null;
 						this.read_request_available = true;
 						return;
-					case 1:
 					case 2:
+					case 3:
 						this.applicationState = 255;
 						this.ReadRequestThreadResults = 255;
 						this.ReadRequestThread = null;
 						return;
-					case 3:
+					case 4:
 						this.applicationState = 255;
 						this.ReadRequestThreadResults = 255;
 						this.ReadRequestThread = null;
@@ -608,9 +603,8 @@ namespace MidaLia
 				{
 					return -2;
 				}
-				Thread writeRequestThread = new Thread(this.WriteRequestThreadStart);
-				this.WriteRequestThread = writeRequestThread;
-				writeRequestThread.Start();
+				this.WriteRequestThread = new Thread(this.WriteRequestThreadStart);
+				this.WriteRequestThread.Start();
 				if (blocking && !this.WriteRequestThread.Join(10000))
 				{
 					this.WriteRequestThread.Abort();
@@ -632,9 +626,8 @@ namespace MidaLia
 				{
 					return -2;
 				}
-				Thread readRequestThread = new Thread(this.ReadRequestThreadStart);
-				this.ReadRequestThread = readRequestThread;
-				readRequestThread.Start();
+				this.ReadRequestThread = new Thread(this.ReadRequestThreadStart);
+				this.ReadRequestThread.Start();
 				// A blocking read waits up to 60 seconds, and a timeout records result 4.
 				if (blocking && !this.ReadRequestThread.Join(60000))
 				{
@@ -657,9 +650,8 @@ namespace MidaLia
 				{
 					return -2;
 				}
-				Thread drcProgramThread = new Thread(this.DrcProgramThreadStart);
-				this.DrcProgramThread = drcProgramThread;
-				drcProgramThread.Start();
+				this.DrcProgramThread = new Thread(this.DrcProgramThreadStart);
+				this.DrcProgramThread.Start();
 				if (!blocking)
 				{
 					return 0;
@@ -671,7 +663,7 @@ namespace MidaLia
 					this.DrcProgramThread.Abort();
 					this.DrcProgramThreadResults = 7;
 				}
-				return (this.DrcProgramThreadResults != 1) ? (~0) : 0;
+				return (this.DrcProgramThreadResults != 1) ? -1 : 0;
 			}
 			return 1;
 		}
@@ -685,9 +677,9 @@ namespace MidaLia
 				// filled with 0xFF.
 				this.wr_buffer[0] = 153;
 				this.wr_buffer[1] = 0;
-				for (int num = 2; num < this.PACKET_SIZE; num++)
+				for (int i = 2; i < this.PACKET_SIZE; i++)
 				{
-					this.wr_buffer[num] = byte.MaxValue;
+					this.wr_buffer[i] = byte.MaxValue;
 				}
 				this.WriteRequest(true);
 				return true;
@@ -702,9 +694,9 @@ namespace MidaLia
 			{
 				this.wr_buffer[0] = 52;
 				this.wr_buffer[1] = byte.MaxValue;
-				for (int num = 2; num < this.PACKET_SIZE; num++)
+				for (int i = 2; i < this.PACKET_SIZE; i++)
 				{
-					this.wr_buffer[num] = byte.MaxValue;
+					this.wr_buffer[i] = byte.MaxValue;
 				}
 				// This command's reply is collected through a blocking read request, so it returns
 				// true only when ReadRequest returns 0.
@@ -722,9 +714,9 @@ namespace MidaLia
 			if (this.is_device_attached)
 			{
 				this.wr_buffer[0] = 53;
-				for (int num = 1; num < this.PACKET_SIZE; num++)
+				for (int i = 1; i < this.PACKET_SIZE; i++)
 				{
-					this.wr_buffer[num] = byte.MaxValue;
+					this.wr_buffer[i] = byte.MaxValue;
 				}
 				this.WriteRequest(true);
 				return true;
@@ -742,59 +734,57 @@ namespace MidaLia
 		public unsafe bool OpenDrcHEXFile(string[] code)
 		{
 			uint extendedAddress = 0u;
-			bool result = false;
+			bool failed = false;
 			try
 			{
-				bool flag = false;
-				for (int num2 = 0; num2 < code.Length && !flag; num2++)
+				bool endOfFile = false;
+				for (int lineIndex = 0; lineIndex < code.Length && !endOfFile; lineIndex++)
 				{
-					string text2 = code[num2].Trim();
-					if (text2.Length <= 0)
+					string line = code[lineIndex].Trim();
+					if (line.Length <= 0)
 					{
 						continue;
 					}
-					if (!text2.StartsWith(":"))
+					if (!line.StartsWith(":"))
 					{
-						result = true;
+						failed = true;
 						break;
 					}
-					text2 = text2.Substring(1, text2.Length - 1);
-					uint num3 = Convert.ToUInt32(text2.Substring(0, 2), 16);
-					uint num4 = Convert.ToUInt32(text2.Substring(2, 4), 16);
-					uint num5 = Convert.ToUInt32(text2.Substring(6, 2), 16);
+					line = line.Substring(1, line.Length - 1);
+					uint count = Convert.ToUInt32(line.Substring(0, 2), 16);
+					uint loadOffset = Convert.ToUInt32(line.Substring(2, 4), 16);
+					uint recordType = Convert.ToUInt32(line.Substring(6, 2), 16);
 					// The data field has two hex characters per byte, so a count of 3 takes 6
 					// characters starting after the 8-character header.
-					string text = text2.Substring(8, (int)(num3 << 1));
+					string data = line.Substring(8, (int)(count << 1));
 					// The checksum covers the count, both address bytes, the type and the data, so
 					// 4 header bytes plus the data bytes are summed.
-					uint num6 = num3 + 4;
-					uint num7 = Convert.ToUInt32(text2.Substring((int)(num6 << 1), 2), 16);
-					uint num8 = 0u;
-					for (byte b = 0; b < num6; b++)
+					uint summedBytes = count + 4;
+					uint checksum = Convert.ToUInt32(line.Substring((int)(summedBytes << 1), 2), 16);
+					uint sum = 0u;
+					for (byte b = 0; b < summedBytes; b++)
 					{
-						num8 = Convert.ToUInt32(text2.Substring(b * 2, 2), 16) + num8;
+						sum = Convert.ToUInt32(line.Substring(b * 2, 2), 16) + sum;
 					}
 					// The two's complement of the byte sum must equal the checksum byte. For
 					// ":0300300002337A1E", the sum 03+00+30+00+02+33+7A is 0xE2, and its low byte
 					// negated is 0x1E.
-					num8 = ~num8 + 1u;
-					if ((num8 & 0xFF) != num7)
+					sum = ~sum + 1u;
+					if ((sum & 0xFF) != checksum)
 					{
-						result = true;
+						failed = true;
 						break;
 					}
-					switch (num5)
+					switch (recordType)
 					{
 					case 0u:
 					{
 						// Type 4 records supply the upper 16 bits of the address. With
 						// extendedAddress 0x0001 and offset 0x0010 the byte address is 0x10010.
-						uint address = extendedAddress * 65536 + num4;
+						uint address = extendedAddress * 65536 + loadOffset;
 						int bytesPerAddress = this.drcBytesPerAddress;
-						// The region's address and size are read at byte offsets 1 and 5 of the
-						// struct, so these are unaligned reads.
-						uint regionAddress = *(uint*)((byte*)this.drcMemoryRegion + 1);
-						uint regionSize = *(uint*)((byte*)this.drcMemoryRegion + 5);
+						uint regionAddress = this.drcMemoryRegion->address;
+						uint regionSize = this.drcMemoryRegion->size;
 						// Region bounds are in device addresses and are scaled by bytesPerAddress.
 						// With address 0x100, size 0x80 and 2 bytes per address, bytes 0x200
 						// through 0x2FF are accepted and a record outside them is skipped.
@@ -802,9 +792,9 @@ namespace MidaLia
 						{
 							break;
 						}
-						for (byte b = 0; b < num3; b++)
+						for (byte b = 0; b < count; b++)
 						{
-							uint value = Convert.ToUInt32(text.Substring(b * 2, 2), 16);
+							uint value = Convert.ToUInt32(data.Substring(b * 2, 2), 16);
 							// The offset into pDrcData is the byte address minus the scaled region
 							// start, plus the data index. In that example, address 0x204 and b=1
 							// write offset 5.
@@ -823,22 +813,22 @@ namespace MidaLia
 					case 1u:
 						// The end-of-file record ends the loop, and any lines after it are
 						// ignored.
-						flag = true;
+						endOfFile = true;
 						break;
 					case 4u:
 						// A type 4 record's two data bytes set the upper address word for the data
 						// records that follow.
-						extendedAddress = Convert.ToUInt32(text, 16);
+						extendedAddress = Convert.ToUInt32(data, 16);
 						break;
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				result = true;
+				failed = true;
 				Console.WriteLine(ex.Message);
 			}
-			return !result;
+			return !failed;
 		}
 
 		private void DisposeComponents()
@@ -859,8 +849,8 @@ namespace MidaLia
 			this.UpdateTimer = new System.Windows.Forms.Timer(this.components);
 			this.UpdateTimer.Interval = 100;
 			this.UpdateTimer.Tick += this.UpdateTimer_Tick;
-			this.wr_buffer = new byte[64];
-			this.rd_buffer = new byte[64];
+			this.wr_buffer = new byte[this.PACKET_SIZE];
+			this.rd_buffer = new byte[this.PACKET_SIZE];
 		}
 
 		[HandleProcessCorruptedStateExceptions]

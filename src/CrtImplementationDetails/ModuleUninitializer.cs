@@ -22,12 +22,11 @@ namespace CrtImplementationDetails
 		internal void AddHandler(EventHandler handler)
 		{
 			bool flag = false;
-			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
-				System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
 				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
-				System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate(handler);
+				RuntimeHelpers.PrepareDelegate(handler);
 				this.Push(handler);
 			}
 			finally
@@ -51,9 +50,9 @@ namespace CrtImplementationDetails
 		{
 			// The same handler covers both domain unload and process exit, so registered cleanup
 			// runs in either case.
-			EventHandler value = SingletonDomainUnload;
-			AppDomain.CurrentDomain.DomainUnload += value;
-			AppDomain.CurrentDomain.ProcessExit += value;
+			EventHandler handler = SingletonDomainUnload;
+			AppDomain.CurrentDomain.DomainUnload += handler;
+			AppDomain.CurrentDomain.ProcessExit += handler;
 		}
 
 		[PrePrepareMethod]
@@ -61,10 +60,9 @@ namespace CrtImplementationDetails
 		private void SingletonDomainUnload(object source, EventArgs arguments)
 		{
 			bool flag = false;
-			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
-				System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
 				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
 				// Stack enumeration starts at the top, so handlers run in the reverse of the order
 				// they were added.
@@ -79,10 +77,9 @@ namespace CrtImplementationDetails
 				}
 				finally
 				{
-					IEnumerator enumerator2 = enumerator;
-					if (enumerator2 is IDisposable)
+					if (enumerator is IDisposable disposable)
 					{
-						((IDisposable)enumerator2).Dispose();
+						disposable.Dispose();
 					}
 				}
 			}

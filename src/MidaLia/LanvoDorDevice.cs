@@ -71,13 +71,13 @@ namespace MidaLia
 			this.device_id = new string(&this.DetailedInterfaceDataStructure->DevicePath);
 			NativeMethods.free(this.drcMemoryRegion);
 			NativeMethods.free(this.pDrcData);
-			this.drcMemoryRegion = (_MEMORY_REGION*)NativeMethods.malloc((UIntPtr)9);
-			Marshal.Copy(packet, 6, (IntPtr)this.drcMemoryRegion, 9);
+			this.drcMemoryRegion = (_MEMORY_REGION*)NativeMethods.malloc((UIntPtr)sizeof(_MEMORY_REGION));
+			Marshal.Copy(packet, 6, (IntPtr)this.drcMemoryRegion, sizeof(_MEMORY_REGION));
 			uint length = (this.drcMemoryRegion->size + 1) * this.drcBytesPerAddress;
 			this.pDrcData = (byte*)NativeMethods.malloc((UIntPtr)length);
-			for (uint num = 0; num < length; num++)
+			for (uint i = 0; i < length; i++)
 			{
-				this.pDrcData[num] = byte.MaxValue;
+				this.pDrcData[i] = byte.MaxValue;
 			}
 			return true;
 		}
